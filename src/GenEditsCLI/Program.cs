@@ -235,9 +235,9 @@ namespace GenEditsCLI
 
                             GenEDITSDll_Interop.RunEDITS(config.FileName, datafile, mf.WorkspaceFileName,
                                 mf.FileName, config.LayoutTag, config.GetEditSetTags().ToArray(),
-                                config.GetEditSetTags().Count(), config.GetSortedIdentifiers().ToArray(),
-                                config.GetSortedIdentifiers().Count(), config.GetReportIdentifiers().ToArray(),
-                                config.GetReportIdentifiers().Count(), skipOpts, editOptions.ToArray(),
+                                config.GetEditSetTags().Count(), config.GetReportIdentifiers().ToArray(),
+                                config.GetReportIdentifiers().Count(), config.GetSortedIdentifiers().ToArray(),
+                                config.GetSortedIdentifiers().Count(), skipOpts, editOptions.ToArray(),
                                 editOptions.Count(), start_rec, end_rec, config.ReportCountsOnly,
                                 verbose, reportOptions, functionPointer);
 
