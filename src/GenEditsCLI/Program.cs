@@ -12,11 +12,13 @@ namespace GenEditsCLI
 {
     class Program
     {
-        static void Main(string[] args)
+        static int Main(string[] args)
         {
+            int exitCode = 0;
             Parser.Default.ParseArguments<Options>(args)
-                .WithParsed<Options>(opts => RunOptionsAndReturnExitCode(opts))
+                .WithParsed<Options>(opts => exitCode = RunOptionsAndReturnExitCode(opts))
                 .WithNotParsed<Options>((errs => HandleParseError(errs)));
+            return exitCode;
         }
 
         /// <summary>
@@ -84,10 +86,11 @@ namespace GenEditsCLI
 
                 try
                 {
-                    // A -1 return is reported but does not stop the run; only an exception aborts
-                    // it.
                     if (GenEDITSDll_Interop.Initialize_API() == -1)
+                    {
                         Console.WriteLine("Unable to load GenEDITS library.  Run EDITS functionality is disabled.");
+                        return -1;
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -226,7 +229,7 @@ namespace GenEditsCLI
                             {
                                 // Any I/O failure during rotation ends up here, including locked
                                 // files, and aborts the whole loop through the outer rethrow.
-                                throw new Exception("EDITS could not be run because a database file is already in use.");
+                                throw new Exception("EDITS could not be run because a database file is already in use.", ex);
                             }
 
                             // set report style to avoid error
@@ -305,7 +308,7 @@ namespace GenEditsCLI
                             if (numErrors > 0)
                             {
                                 // A 10000-byte ANSI buffer that receives each message; the 9999
-                                // limit leaves room for the terminator. The buffer is never freed.
+                                // limit leaves room for the terminator.
                                 IntPtr buffer = Marshal.StringToHGlobalAnsi(new string(' ', 10000));
 
                                 // The log is rewritten for each data file that has errors, so only
@@ -320,6 +323,7 @@ namespace GenEditsCLI
                                         sw.WriteLine(allocate_str);
                                     }
                                 }
+                                Marshal.FreeHGlobal(buffer);
 
                                 message_to_show += Environment.NewLine + Environment.NewLine + "Please check the log file 'system_errors.txt' for more details.";
                             }

@@ -175,6 +175,10 @@ namespace GenEditsCLI
             string footerPartId = "";
             try
             {
+                if (!Directory.Exists(Path.GetDirectoryName(reportFileName)))
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(reportFileName));
+                }
                 // Create a new document after we set up the templates
                 newReportDoc = WordprocessingDocument.Create(reportFileName, WordprocessingDocumentType.Document);
                 // Add a main document part. 
@@ -206,6 +210,8 @@ namespace GenEditsCLI
                 errmess = string.Format("An error occurred while writing the report: {0}", x.Message);
                 ErrorObject er = new ErrorObject(ErrorType.ExceptionError, p_procName, p_methodName, errmess);
                 errorList.Add(er);
+                templateDoc.Dispose();
+                newReportDoc?.Dispose();
                 return;
             }
             catch (System.Exception e1)
@@ -214,17 +220,13 @@ namespace GenEditsCLI
                 errmess = string.Format("An error occurred while writing the report: {0}", e1.Message);
                 ErrorObject er = new ErrorObject(ErrorType.ExceptionError, p_procName, p_methodName, errmess);
                 errorList.Add(er);
+                templateDoc.Dispose();
+                newReportDoc?.Dispose();
                 return;
             }
             int emGrandTotal = 0;
             int wmGrandTotal = 0;
             int columnCount = 0;
-            // The report folder is created only at this point, after the Create call above has
-            // already written reportFileName.
-            if (!Directory.Exists(Path.GetDirectoryName(reportFileName)))
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(reportFileName));
-            }
             try
             {
                 using (SQLiteConnection conn = new SQLiteConnection(@"Data Source=" + dbpath))
@@ -236,13 +238,13 @@ namespace GenEditsCLI
                     var t = conn.BeginTransaction();
 
                     // Open the WordProcessing Document
-                    WordprocessingDocument reportDoc = WordprocessingDocument.Open(reportFileName, true);
+                    using WordprocessingDocument reportDoc = WordprocessingDocument.Open(reportFileName, true);
 
                     // Retrieve a reference to the main document part.
                     var docPart = reportDoc.MainDocumentPart;
 
                     // Get a reference to the DocumentPart to hold the write stream
-                    Stream docstream = docPart.GetStream(FileMode.Open, FileAccess.ReadWrite);
+                    using Stream docstream = docPart.GetStream(FileMode.Open, FileAccess.ReadWrite);
 
                     // Create an XmlTextWriter to write the XML text
                     XmlWriterSettings settings = new XmlWriterSettings();
@@ -255,24 +257,6 @@ namespace GenEditsCLI
                         // Start representing the document from the main document part of the WordprocessingML package
                         xw.WriteStartElement("w", "document", ns);
                         xw.WriteStartElement("w", "body", ns);
-                        // append the section properties
-                        xw.WriteStartElement("sectPr", ns);
-                        xw.WriteStartElement("headerReference", ns);
-                        // Declaring the r prefix on each reference element lets the id attribute
-                        // be written with the relationships namespace without declaring it on the
-                        // root element.
-                        xw.WriteAttributeString("xmlns", "r", null, "http://schemas.openxmlformats.org/officeDocument/2006/relationships");
-                        // The r:id must be the relationship id returned by InsertDocumentHeader
-                        // for the same package; an id that does not match a relationship in the
-                        // main part leaves Word unable to resolve the header.
-                        xw.WriteAttributeString("id", "http://schemas.openxmlformats.org/officeDocument/2006/relationships", headerPartId);
-                        xw.WriteEndElement();
-                        xw.WriteStartElement("footerReference", ns);
-                        xw.WriteAttributeString("xmlns", "r", null, "http://schemas.openxmlformats.org/officeDocument/2006/relationships");
-                        xw.WriteAttributeString("id", "http://schemas.openxmlformats.org/officeDocument/2006/relationships", footerPartId);
-                        xw.WriteEndElement();
-                        xw.WriteEndElement();
-
                         string txt = "";
 
                         xw.WriteStartElement("p", ns);
@@ -533,8 +517,8 @@ namespace GenEditsCLI
                                                             // Actual report write lines
                                                             xw.WriteStartElement("r", ns);
                                                             WriteTextToDoc(xw, ns, txt);
-                                                            xw.WriteEndElement();
                                                             WriteParagraphBreak(xw, ns);
+                                                            xw.WriteEndElement();
 
                                                         }
                                                         if (paragraphStarted1)
@@ -563,8 +547,8 @@ namespace GenEditsCLI
                                                                 txt += String.Format("{0}: '{1}'", r3.GetString(1).Trim('"'), r3.GetString(2).Trim('"'));
                                                                 xw.WriteStartElement("r", ns);
                                                                 WriteTextToDoc(xw, ns, txt);
-                                                                xw.WriteEndElement();
                                                                 WriteParagraphBreak(xw, ns);
+                                                                xw.WriteEndElement();
                                                             }
                                                             if(paragraphStarted)
                                                             {
@@ -586,6 +570,25 @@ namespace GenEditsCLI
                             // The end marker is written only when the record section is written.
                             WriteParagraphToDoc(xw, ns, "", "*** END OF REPORT ***");
                         }
+                        // append the section properties, the last child of the body
+                        xw.WriteStartElement("sectPr", ns);
+                        xw.WriteStartElement("headerReference", ns);
+                        xw.WriteAttributeString("type", ns, "default");
+                        // Declaring the r prefix on each reference element lets the id attribute
+                        // be written with the relationships namespace without declaring it on the
+                        // root element.
+                        xw.WriteAttributeString("xmlns", "r", null, "http://schemas.openxmlformats.org/officeDocument/2006/relationships");
+                        // The r:id must be the relationship id returned by InsertDocumentHeader
+                        // for the same package; an id that does not match a relationship in the
+                        // main part leaves Word unable to resolve the header.
+                        xw.WriteAttributeString("id", "http://schemas.openxmlformats.org/officeDocument/2006/relationships", headerPartId);
+                        xw.WriteEndElement();
+                        xw.WriteStartElement("footerReference", ns);
+                        xw.WriteAttributeString("type", ns, "default");
+                        xw.WriteAttributeString("xmlns", "r", null, "http://schemas.openxmlformats.org/officeDocument/2006/relationships");
+                        xw.WriteAttributeString("id", "http://schemas.openxmlformats.org/officeDocument/2006/relationships", footerPartId);
+                        xw.WriteEndElement();
+                        xw.WriteEndElement();
                         // Flush pushes buffered XML into the part stream before the stream is
                         // disposed and the document closed.
                         xw.Flush();
@@ -606,8 +609,8 @@ namespace GenEditsCLI
             }
             finally
             {
-                // newReportDoc was already closed in the creation step; disposing it again here
-                // covers the paths that returned or threw before that close.
+                // newReportDoc was already closed in the creation step, and the paths that threw
+                // before that close released it in their catch; disposing it again is harmless.
                 newReportDoc?.Dispose();
             }
         }
@@ -707,12 +710,12 @@ namespace GenEditsCLI
             if (!String.IsNullOrEmpty(reportTitle))
             {
                 paragraph1.Append(run1);
-                paragraph1.Append(new Break());
+                run1.Append(new Break());
             }
             if (!String.IsNullOrEmpty(reportSubtitle))
             {
                 paragraph1.Append(run2);
-                paragraph1.Append(new Break());
+                run2.Append(new Break());
             }
             paragraph1.Append(run3);
             header1.Append(paragraph1);
@@ -759,7 +762,7 @@ namespace GenEditsCLI
             Run run1 = new Run();
             // Preserve keeps the trailing space in "Page " so it is not collapsed against the page
             // number.
-            FieldCode fieldCode1 = new FieldCode() { Space = SpaceProcessingModeValues.Preserve };
+            Text fieldCode1 = new Text() { Space = SpaceProcessingModeValues.Preserve };
             fieldCode1.Text = "Page ";
 
             run1.Append(fieldCode1);
@@ -795,7 +798,7 @@ namespace GenEditsCLI
             run6.Append(fieldChar3);
 
             Run run7 = new Run();
-            FieldCode fieldCode3 = new FieldCode() { Space = SpaceProcessingModeValues.Preserve };
+            Text fieldCode3 = new Text() { Space = SpaceProcessingModeValues.Preserve };
             fieldCode3.Text = " of ";
 
             run7.Append(fieldCode3);
@@ -895,16 +898,16 @@ namespace GenEditsCLI
             xw.WriteEndElement(); // End of tblW element
             xw.WriteStartElement("tblBorders", ns);
             xw.WriteStartElement("top", ns);
-            xw.WriteAttributeString("val", "none");
+            xw.WriteAttributeString("val", ns, "none");
             xw.WriteEndElement(); // End of top element
             xw.WriteStartElement("left", ns);
-            xw.WriteAttributeString("val", "none");
+            xw.WriteAttributeString("val", ns, "none");
             xw.WriteEndElement(); // End of left element
             xw.WriteStartElement("bottom", ns);
-            xw.WriteAttributeString("val", "none");
+            xw.WriteAttributeString("val", ns, "none");
             xw.WriteEndElement(); // End of bottom element
             xw.WriteStartElement("right", ns);
-            xw.WriteAttributeString("val", "none");
+            xw.WriteAttributeString("val", ns, "none");
             xw.WriteEndElement(); // End of right element
             xw.WriteEndElement(); // End of tblBorders element
             xw.WriteEndElement(); // End of tblPr
@@ -1051,9 +1054,14 @@ namespace GenEditsCLI
         }
         public static void WritePageBreak(XmlWriter xw, string ns)
         {
-            // The type attribute page turns the break into a page break.
+            // The type attribute page turns the break into a page break; it sits in a run of its
+            // own paragraph.
+            xw.WriteStartElement("p", ns);
+            xw.WriteStartElement("r", ns);
             xw.WriteStartElement("br", ns);
             xw.WriteAttributeString("type", ns, "page");
+            xw.WriteEndElement();
+            xw.WriteEndElement();
             xw.WriteEndElement();
         }
     }

@@ -215,8 +215,7 @@ namespace geplus5
 
         /// <summary>
         /// Fills the dictionary keyed by field number; a layout listing the same field number twice
-        /// makes Add throw, which lands in the catch and returns false with the dictionary partly
-        /// filled.
+        /// keeps the first and returns false.
         /// </summary>
         public static bool GetLayoutFields(int metafileID, string layoutTag, ref Dictionary<int, Field> fields)
         {
@@ -243,11 +242,10 @@ namespace geplus5
                     ret = EditEngine_Interop.Edit_GetCursorIntByName(metafileID, cName, "FieldNumber", ref f.fieldNumber);
                     ret2 = EditEngine_Interop.Edit_GetCursorDataByName(metafileID, cName, "FieldName", buffer, 50);
                     // The fixed-length read keeps any bytes after the terminator, so the name is
-                    // cut at the first NUL; at index zero the whole 50-character string is kept as
-                    // is.
+                    // cut at the first NUL.
                     string name = Marshal.PtrToStringAnsi(buffer, 50);
                     int ind = name.IndexOf('\0');
-                    if (ind > 0)
+                    if (ind >= 0)
                         f.name = name.Substring(0, ind);
                     else
                         f.name = name;
@@ -256,7 +254,7 @@ namespace geplus5
                     ret5 = EditEngine_Interop.Edit_GetCursorDataByName(metafileID, cName, "DataType", buffer2, 10);
                     f.datatype = Marshal.PtrToStringAnsi(buffer2);
                     if ((ret == 0) && (ret2 == 0) && (ret3 == 0) && (ret4 == 0) && (ret5 == 0))
-                        fields.Add(f.fieldNumber, f);
+                        ok &= fields.TryAdd(f.fieldNumber, f);
                     else
                         ok = false;
                     EditEngine_Interop.Edit_CursorNext(metafileID, cName);
@@ -304,7 +302,7 @@ namespace geplus5
                     ret2 = EditEngine_Interop.Edit_GetCursorDataByName(metafileID, cName, "FieldName", buffer, 50);
                     string name = Marshal.PtrToStringAnsi(buffer, 50);
                     int ind = name.IndexOf('\0');
-                    if (ind > 0)
+                    if (ind >= 0)
                         field.name = name.Substring(0, ind);
                     else
                         field.name = name;

@@ -182,10 +182,14 @@ namespace geplus5
             }
             catch (Exception)
             {
+                Marshal.FreeHGlobal(buffer);
                 return false;
             }
 
             String mfname = Marshal.PtrToStringAnsi(buffer);
+            Marshal.FreeHGlobal(buffer);
+            if (ret != 0)
+                return false;
 
             DateTime d1 = DateTime.Now;
             // Layouts are read first because their fields are loaded per tag below; edit sets
@@ -228,8 +232,7 @@ namespace geplus5
                 }
             }
 
-            // The problem message is built but never shown or returned, and the method returns
-            // true even when parts failed to load.
+            // When any part failed to load, the problem message is shown and the load fails.
             if (!(layoutsLoaded && layoutFieldsLoaded && editsLoaded && editsetsLoaded))
             {
                 String message = "A problem occurred in loading the following metafile constituent objects:";
@@ -242,6 +245,8 @@ namespace geplus5
                     message += "  Editsets" + Environment.NewLine;
                 if (!editsLoaded)
                     message += "  Edits";
+                Console.WriteLine(message);
+                return false;
             }
 
 

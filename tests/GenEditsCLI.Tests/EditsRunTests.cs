@@ -45,7 +45,15 @@ namespace GenEditsCLI.Tests
             string output = runner.Run("-c", config, "-b", "records.txt", "-o", "out");
 
             Assert.Contains("Edits run status: completed", output);
+            Assert.Equal(0, runner.ExitCode);
             string docx = Path.Combine(runner.WorkDir, "out", "records_report.docx");
+            using (var doc = WordprocessingDocument.Open(docx, false))
+            {
+                // The section properties close the body, and every line or page break sits in a run.
+                Assert.IsType<SectionProperties>(doc.MainDocumentPart.Document.Body.LastChild);
+                var breaks = doc.MainDocumentPart.Document.Descendants().Concat(doc.MainDocumentPart.HeaderParts.Single().Header.Descendants());
+                Assert.All(breaks.Where(e => e.LocalName == "br"), br => Assert.IsType<Run>(br.Parent));
+            }
             List<string> texts = DocumentTexts(docx).Select(t => t.Trim()).ToList();
             Assert.Contains("Data File - records.txt", texts);
             Assert.Contains("Layout - PATREC", texts);

@@ -17,6 +17,7 @@ namespace GenEditsCLI.Tests
         public static readonly string ExampleDir = FindExampleDir();
         public readonly string WorkDir = Directory.CreateTempSubdirectory("geneditscli").FullName;
         public string MetafilePath => Path.Combine(WorkDir, "sample.smf");
+        public int ExitCode;
 
         public ProgramRunner()
         {
@@ -55,6 +56,7 @@ namespace GenEditsCLI.Tests
                 Task<string> error = p.StandardError.ReadToEndAsync();
                 string output = p.StandardOutput.ReadToEnd();
                 Assert.True(p.WaitForExit(120000), "the program did not finish");
+                ExitCode = p.ExitCode;
                 return output + error.Result;
             }
         }
