@@ -27,22 +27,22 @@ namespace GenEditsCLI
         /// </summary>
         static int RunOptionsAndReturnExitCode(Options options)
         {
-            bool fMetafileExists = File.Exists(options.Configuration);
+            bool fConfigurationExists = File.Exists(options.Configuration);
             int verbosity = options.DisplayReports;
             bool fRunAborted = false;
             string exeFilepath = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             List<string> datafiles = new List<string>();
 
             // Determine the output directory -- defaults to the directory of the executable
-            string metafile_outputDirectory = options.OutputDirectory;
+            string outputDirectory = options.OutputDirectory;
 
             // Trim throws on a null value, so this relies on the option always holding a string.
-            if (string.IsNullOrEmpty(metafile_outputDirectory.Trim()))
-                metafile_outputDirectory = exeFilepath; 
+            if (string.IsNullOrEmpty(outputDirectory.Trim()))
+                outputDirectory = exeFilepath; 
 
-            FileUtilities.CreateDirectoryIfNotExists(metafile_outputDirectory);
+            FileUtilities.CreateDirectoryIfNotExists(outputDirectory);
 
-            if (fMetafileExists)
+            if (fConfigurationExists)
             {
                 // Fills datafiles from the bundle list; only the files collected here are run, and
                 // the returned count is not used.
@@ -157,17 +157,17 @@ namespace GenEditsCLI
                     if (dataset.Open())
                     {
 
-                        string msg = System.IO.Path.GetFileNameWithoutExtension(dataset.filePath);
+                        string datafileName = System.IO.Path.GetFileNameWithoutExtension(dataset.filePath);
 
-                        Console.WriteLine(string.Format("Running Edits on {0}...", msg));
+                        Console.WriteLine(string.Format("Running Edits on {0}...", datafileName));
 
                         // generate the report and summary file paths
                         if (dataset != null)
                         {
                             // Report names come from the data file's name, so two data files with
                             // the same name overwrite each other's reports.
-                            config.reportOptions.ReportFileName = Path.Combine(metafile_outputDirectory, msg + "_report" + ext);
-                            config.reportOptions.SummaryFileName = Path.Combine(metafile_outputDirectory, msg + "_summary" + ext);
+                            config.reportOptions.ReportFileName = Path.Combine(outputDirectory, datafileName + "_report" + ext);
+                            config.reportOptions.SummaryFileName = Path.Combine(outputDirectory, datafileName + "_summary" + ext);
                         }
 
                         // Setup the report options
@@ -186,7 +186,7 @@ namespace GenEditsCLI
 
                             end_rec--;
 
-                            int verbose = 0;
+                            int detailedErrorLimit = 0;
 
                             string errDatabase_Dir = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
                             errDatabase_Dir = Path.Combine(errDatabase_Dir, "EDITS Databases");
@@ -242,7 +242,7 @@ namespace GenEditsCLI
                                 config.GetReportIdentifiers().Count(), config.GetSortedIdentifiers().ToArray(),
                                 config.GetSortedIdentifiers().Count(), skipOpts, editOptions.ToArray(),
                                 editOptions.Count(), start_rec, end_rec, config.ReportCountsOnly,
-                                verbose, reportOptions, functionPointer);
+                                detailedErrorLimit, reportOptions, functionPointer);
 
                             // -1 stays the status when the status query throws, and is treated
                             // below as a system error.
@@ -265,15 +265,11 @@ namespace GenEditsCLI
                                     if (config.reportOptions.ReportFormat == ReportFormat.Word)
                                     {
                                         // generate the report based on the database 
-                                        string _connectString = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
-                                        _connectString = Path.Combine(_connectString, "EDITS Databases");
-                                        _connectString = Path.Combine(_connectString, "errors.db");
-
                                         WordEditsReport word_report = new WordEditsReport();
                                         List<ErrorObject> error_messages = new List<ErrorObject>();
 
                                         word_report.WriteEditsWordReport(new List<string>(),
-                                            _connectString,  // errors.db path
+                                            errDatabase_current,  // errors.db path
                                             config.reportOptions.ReportFileName,   // file to save to
                                             config.reportOptions.Title,     // EDITS Results
                                             config.reportOptions.Subtitle,      // Subtitle
@@ -318,9 +314,9 @@ namespace GenEditsCLI
                                     for (int i = 0; i < numErrors; i++)
                                     {
                                         GenEDITSDll_Interop.GetErrorMessage(i, buffer, 9999);
-                                        string allocate_str = Marshal.PtrToStringAnsi(buffer);
+                                        string errorMessage = Marshal.PtrToStringAnsi(buffer);
 
-                                        sw.WriteLine(allocate_str);
+                                        sw.WriteLine(errorMessage);
                                     }
                                 }
                                 Marshal.FreeHGlobal(buffer);
