@@ -370,7 +370,7 @@ namespace GenEditsCLI
                             sql = sql + order;
 
                             string fname = "";
-                            string ename = "";
+                            string fvalue = "";
 
                             int totalRecordsProcessed = 0;
                             int rowsProcessed = 0;
@@ -441,9 +441,9 @@ namespace GenEditsCLI
                                             // (value); for i = 2 that is columns 5 and 6.
                                             fname = r.GetString(2 * i + 1);
                                             fname = fname.Trim('"');
-                                            ename = r.GetString(2 * i + 2);
-                                            ename = ename.Trim('"');
-                                            txt += fname + ": " + ename;
+                                            fvalue = r.GetString(2 * i + 2);
+                                            fvalue = fvalue.Trim('"');
+                                            txt += fname + ": " + fvalue;
                                             WriteTextToDoc(xw, ns, txt);
                                             WriteParagraphBreak(xw, ns);
                                         }
@@ -635,10 +635,10 @@ namespace GenEditsCLI
             GenerateHeaderPartContent(headerPart, reportTitle, reportSubtitle, reportDate);
 
             // Get the section properties of the document body.
-            IEnumerable<SectionProperties> docs = doc.MainDocumentPart.Document.Body.Elements<SectionProperties>();
+            IEnumerable<SectionProperties> sectPrs = doc.MainDocumentPart.Document.Body.Elements<SectionProperties>();
             // Only section properties already in the body get this reference; the id is also
             // returned so the streamed body can write its own headerReference.
-            foreach (SectionProperties sectPr in docs)
+            foreach (SectionProperties sectPr in sectPrs)
             {
                 // Create a new header reference, set its relationship ID to the ID of the 
                 // header part we just added, and prepend it to the section properties element.
@@ -762,10 +762,10 @@ namespace GenEditsCLI
             Run run1 = new Run();
             // Preserve keeps the trailing space in "Page " so it is not collapsed against the page
             // number.
-            Text fieldCode1 = new Text() { Space = SpaceProcessingModeValues.Preserve };
-            fieldCode1.Text = "Page ";
+            Text pageText = new Text() { Space = SpaceProcessingModeValues.Preserve };
+            pageText.Text = "Page ";
 
-            run1.Append(fieldCode1);
+            run1.Append(pageText);
 
             Run run2 = new Run();
             // Each field is a begin char, its instruction text, a separate char, a cached result
@@ -798,10 +798,10 @@ namespace GenEditsCLI
             run6.Append(fieldChar3);
 
             Run run7 = new Run();
-            Text fieldCode3 = new Text() { Space = SpaceProcessingModeValues.Preserve };
-            fieldCode3.Text = " of ";
+            Text ofText = new Text() { Space = SpaceProcessingModeValues.Preserve };
+            ofText.Text = " of ";
 
-            run7.Append(fieldCode3);
+            run7.Append(ofText);
 
             Run run8 = new Run();
             FieldChar fieldChar4 = new FieldChar() { FieldCharType = FieldCharValues.Begin };
@@ -862,10 +862,10 @@ namespace GenEditsCLI
             string id = mainPart.GetIdOfPart(part);
 
             // Create a reference (rId) for the footer part, and add it to the FooterReference of the Word document.
-            FooterReference footerPart = new FooterReference() { Type = HeaderFooterValues.Default, Id = id };
+            FooterReference footerRef = new FooterReference() { Type = HeaderFooterValues.Default, Id = id };
             // The footer reference goes into a new section properties element appended to the
             // body, and its id is returned for the streamed body.
-            sectionProps.Append(footerPart);
+            sectionProps.Append(footerRef);
             docbody.Append(sectionProps);
             return id;
         }
