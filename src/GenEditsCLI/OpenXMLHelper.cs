@@ -73,7 +73,7 @@ namespace GenEditsCLI
                 return false;
 
             // Look for a match on styleid.
-            Style style = s.Elements<Style>().Where(st => (string)st.StyleId == styleid && st.Type == StyleValues.Paragraph).FirstOrDefault();
+            Style style = s.Elements<Style>().Where(st => st.StyleId == styleid && st.Type == StyleValues.Paragraph).FirstOrDefault();
             if (style == null)
                 return false;
 
@@ -220,7 +220,7 @@ namespace GenEditsCLI
                 return null;
 
             // Look for a match on styleid.
-            return s.Elements<Style>().Where(st => (string)st.StyleId == styleid && st.Type == StyleValues.Paragraph).FirstOrDefault();
+            return s.Elements<Style>().Where(st => st.StyleId == styleid && st.Type == StyleValues.Paragraph).FirstOrDefault();
         }
 
         // Add a StylesDefinitionsPart to the document. Returns a reference to it.

@@ -115,7 +115,7 @@ namespace geplus5
                     EditEngine_Interop.Edit_CursorNext(metafileID, cName);
                     rowNum++;
                 } // next row
-                EditEngine_Interop.Edit_CloseCursor(metafileID, "EditSets");
+                EditEngine_Interop.Edit_CloseCursor(metafileID, cName);
                 EditEngine_Interop.Ew_CommitTrans(metafileID);
                 Marshal.FreeHGlobal(buffer);
             }
