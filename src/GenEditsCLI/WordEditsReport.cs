@@ -272,9 +272,9 @@ namespace GenEditsCLI
                         string query = "select key, value from editrun;";
                         string key = "";
                         string value = "";
-                        using (SQLiteCommand fmd = new SQLiteCommand(query, conn))
+                        using (SQLiteCommand cmd = new SQLiteCommand(query, conn))
                         {
-                            SQLiteDataReader r = fmd.ExecuteReader();
+                            SQLiteDataReader r = cmd.ExecuteReader();
                             while (r.Read())
                             {
                                 // Both strings are reset per row so a short row does not print
@@ -330,9 +330,9 @@ namespace GenEditsCLI
                             // each must name a column of errorrecs.
                             var orderBy =
                                 "select sortedid0, sortedid1, sortedid2, sortedid3, sortedid4 from sortedrecidentifiers";
-                            using (SQLiteCommand fmd = new SQLiteCommand(orderBy, conn))
+                            using (SQLiteCommand cmd = new SQLiteCommand(orderBy, conn))
                             {
-                                SQLiteDataReader r = fmd.ExecuteReader();
+                                SQLiteDataReader r = cmd.ExecuteReader();
                                 if (r.Read())
                                 {
                                     string sortedid0 = r.GetString(0);
@@ -375,9 +375,9 @@ namespace GenEditsCLI
                             int totalRecordsProcessed = 0;
                             int rowsProcessed = 0;
                             bool writeMore = true;
-                            using (SQLiteCommand fmd = new SQLiteCommand(sql, conn))
+                            using (SQLiteCommand cmd = new SQLiteCommand(sql, conn))
                             {
-                                SQLiteDataReader r = fmd.ExecuteReader();
+                                SQLiteDataReader r = cmd.ExecuteReader();
                                 // writeMore and the break both end the loop once the end record
                                 // has been passed, so rows after the range are never read.
                                 while (r.Read() && writeMore)
@@ -460,10 +460,10 @@ namespace GenEditsCLI
                                         // each failed edit id then drives the message and field
                                         // queries, giving three nested readers on the same
                                         // connection.
-                                        using (SQLiteCommand fmd1 = new SQLiteCommand("select failededitid, recnum, editname from editfailures where recnum = @recnum;", conn))
+                                        using (SQLiteCommand cmd1 = new SQLiteCommand("select failededitid, recnum, editname from editfailures where recnum = @recnum;", conn))
                                         {
-                                            fmd1.Parameters.AddWithValue("@recnum", recnum);
-                                            SQLiteDataReader r1 = fmd1.ExecuteReader();
+                                            cmd1.Parameters.AddWithValue("@recnum", recnum);
+                                            SQLiteDataReader r1 = cmd1.ExecuteReader();
                                             {
                                                 while (r1.Read())
                                                 {
@@ -476,10 +476,10 @@ namespace GenEditsCLI
                                                         WriteParagraphToDoc(xw, ns, "EditName", errorName);
                                                     }
                                                     errorName = "";
-                                                    using (SQLiteCommand fmd2 = new SQLiteCommand("select msgnum, failededitid, msg, msg_type from editerrors where failededitid = @failededitid;", conn))
+                                                    using (SQLiteCommand cmd2 = new SQLiteCommand("select msgnum, failededitid, msg, msg_type from editerrors where failededitid = @failededitid;", conn))
                                                     {
-                                                        fmd2.Parameters.AddWithValue("@failededitid", editfailureid);
-                                                        SQLiteDataReader r2 = fmd2.ExecuteReader();
+                                                        cmd2.Parameters.AddWithValue("@failededitid", editfailureid);
+                                                        SQLiteDataReader r2 = cmd2.ExecuteReader();
                                                         // HasRows is checked before reading so the styled
                                                         // paragraph is only opened when there is at least
                                                         // one message, and the matching close below uses the
@@ -527,10 +527,10 @@ namespace GenEditsCLI
                                                         }
                                                         r2.Close();
 
-                                                        using (SQLiteCommand fmd3 = new SQLiteCommand("select failededitid, field_title, field_value, field_column_num, data_type from editfields where failededitid = @failededitid;", conn))
+                                                        using (SQLiteCommand cmd3 = new SQLiteCommand("select failededitid, field_title, field_value, field_column_num, data_type from editfields where failededitid = @failededitid;", conn))
                                                         {
-                                                            fmd3.Parameters.AddWithValue("@failededitid", editfailureid);
-                                                            SQLiteDataReader r3 = fmd3.ExecuteReader();
+                                                            cmd3.Parameters.AddWithValue("@failededitid", editfailureid);
+                                                            SQLiteDataReader r3 = cmd3.ExecuteReader();
                                                             // The same open/close pairing as for messages: the
                                                             // EditField paragraph exists only when the failed
                                                             // edit has field rows.
@@ -919,9 +919,9 @@ namespace GenEditsCLI
             AddTableRow(xw,ns, columns);
             columns = (",Recs,Message,Recs,Message".Split(',')).ToList<string>();
             AddTableRow(xw,ns, columns);
-            using (SQLiteCommand fmd = new SQLiteCommand(sql, conn))
+            using (SQLiteCommand cmd = new SQLiteCommand(sql, conn))
             {
-                SQLiteDataReader r = fmd.ExecuteReader();
+                SQLiteDataReader r = cmd.ExecuteReader();
                 while (r.Read())
                 {
                     string editName = "";
